@@ -2,7 +2,7 @@ using System;
 using System.Collections;
 using System.Windows.Forms;
 using System.IO;
-using ZalneTorUpdates.Utilities.Archiver.Zip;
+using ICSharpCode.SharpZipLib.Zip;
 using System.Net;
 using System.Net.Mail;
 using Amazon;
@@ -138,8 +138,8 @@ namespace MelteRen
                     try
                     {
                         //Preparando la ejecucion de pg_dump, la contraseña va solo en el entorno del proceso
-                        postgresPath = "\"" + dumpPath + "\\pg_dump.exe\"";
-                        postgresPath = "\"" + dumpPath + "\\pg_dump.exe\"";
+                        postgresPath = dumpPath + "\\pg_dump.exe";
+                        postgresPath = dumpPath + "\\pg_dump.exe";
                         string exeBD = " -h " + dbServer + " -p " + dbPort + " -U " + dbUser + " -F c -b -v -f " + "\"" + dbPath + "\\" + dbName + unaccent(DateTime.Now.ToString("ddd")) + ".backup\" \"" + dbName + "\"";
                         dumpInfo = new ProcessStartInfo(postgresPath, exeBD);
                         dumpInfo.UseShellExecute = false;
@@ -644,7 +644,7 @@ namespace MelteRen
         public void updateFiles(Hashtable parameters)
         {
             SetText("Actualizando...");
-            string SourceDirectory = "D:\\Box Sync\\";
+            string SourceDirectory = parameters["BoxPath"].ToString();
             fileName = SourceDirectory + "BackupLog " + DateTime.Now.ToString("ddd") + ".log"; ;
             initTime = DateTime.Now;
             Timer mTimer = (Timer)parameters["Timer"];
