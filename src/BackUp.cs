@@ -82,6 +82,7 @@ namespace MelteRen
             fileName = TargetDirectory + "BackupLog " + DateTime.Now.ToString("ddd") + ".log"; ;
             initTime = DateTime.Now;
             count = 0;
+            totalfiles = 0;
             bar = "|";
             noErrors = true;
             log = "";
@@ -119,12 +120,13 @@ namespace MelteRen
             Timer mTimer = (Timer)parameters["Timer"];
             lblLink = (LinkLabel)parameters["Link"];
             //**************RespaldoBD
+            ArrayList dbList = (ArrayList)parameters["DBList"];
+            //Cada base en su propio try, para que un error no detenga el respaldo de las demas
+            for(int i=0;i<dbList.Count;i++)
             try
             {
                 string dumpPath = parameters["DumpPath"].ToString();
                 string dbPath = parameters["DBPath"].ToString();
-                ArrayList dbList = (ArrayList)parameters["DBList"];
-                for(int i=0;i<dbList.Count;i++)
                 {
                     string[] dbData = (string[])dbList[i];
                     string dbName = dbData[0];
@@ -149,19 +151,8 @@ namespace MelteRen
                     {
                         ex.ToString();
                     }
-                    //ejecucion del exe
-                    Process.Start(dumpInfo);
-                    //Espero un tiempo para que inicie el proceso
-                    for(int j=0;j<10;j++)
-                        System.Threading.Thread.Sleep(100);
-                    //Espero a que termine el proceso
-                    Process[] tradeProcess = Process.GetProcessesByName("pg_dump");
-                    while (tradeProcess.Length > 0)
-                    {
-                        System.Threading.Thread.Sleep(1000);
-                        if (tradeProcess[0].ProcessName == "pg_dump")
-                            tradeProcess = Process.GetProcessesByName("pg_dump");
-                    }
+                    //ejecucion del exe, espero a que termine el proceso
+                    Process.Start(dumpInfo).WaitForExit();
                     //Elimina el archivo de las credenciales
                     File.Delete(dbPath + "\\post.pw");
                     //Depues de crear el respaldo, lo subo a ala nube
@@ -180,7 +171,7 @@ namespace MelteRen
             }
             catch (Exception ex)
             {
-                ex.ToString();
+                noErrors = false;
                 log += "Error al respaldar BD: " + Environment.NewLine + ex.Message + Environment.NewLine;
             }
             //**************RespaldoBD finaliza
@@ -230,6 +221,7 @@ namespace MelteRen
                 notIcon.ShowBalloonTip(int.MaxValue);
                 SetText("Error en el Respaldo");
             }
+            notIcon.BalloonTipClicked -= new EventHandler(notIcon_BalloonTipClicked);
             notIcon.BalloonTipClicked += new EventHandler(notIcon_BalloonTipClicked);
             mTimer.Enabled = false;
             SetLblVisible(true);
@@ -289,7 +281,9 @@ namespace MelteRen
                 {
                     SetText("Error al subir archivo " + file + " al servidor");
                     log += "Error al subir archivo " + file + Environment.NewLine;
+                    noErrors = false;
                 }
+                webclient.Dispose();
             }
             foreach (var directory in Directory.GetDirectories(startLocation))
             {
@@ -491,7 +485,7 @@ namespace MelteRen
                                         {
                                             bool continueWith = true;
                                             FileInfo DestFile = new FileInfo(fileDestiny);
-                                            if ((DestFile.Attributes & FileAttributes.ReadOnly) != 0)
+                                            if (DestFile.Exists && (DestFile.Attributes & FileAttributes.ReadOnly) != 0)
                                             {
                                                 if (askReadOnly)
                                                 {
@@ -578,10 +572,16 @@ namespace MelteRen
             }
             if (!obtainFromFile)
                 replacePath = directory.Substring(0, directory.LastIndexOf("\\") + 1);
-            AddFiles(directory, ref stream, replacePath);
+            try
+            {
+                AddFiles(directory, ref stream, replacePath);
 
-            stream.Finish();
-            stream.Close();
+                stream.Finish();
+            }
+            finally
+            {
+                stream.Close();
+            }
         }
         /// <summary>
         /// Funcion que añade los archivos al directorio Zip
@@ -613,20 +613,16 @@ namespace MelteRen
                 Files = source.GetFiles();
             foreach (FileInfo file in Files)
             {
-                FileStream reader = File.OpenRead(file.FullName);
+                using (FileStream reader = File.OpenRead(file.FullName))
+                {
+                    string filename = file.FullName.Replace(replacePath, "");
+                    //Crea la entrada del archivo dentro del zip
+                    ZipEntry entry = new ZipEntry(filename);
+                    s.PutNextEntry(entry);
+                    SetText("Comprimiendo " + file.FullName);
 
-                byte[] buffer = new byte[reader.Length];
-
-                reader.Read(buffer, 0, buffer.Length);
-                reader.Close();
-
-                string filename = file.FullName.Replace(replacePath, "");
-                //Crea la entrada del archivo dentro del zip
-                ZipEntry entry = new ZipEntry(filename);
-                s.PutNextEntry(entry);
-                SetText("Comprimiendo " + file.FullName);
-
-                s.Write(buffer, 0, buffer.Length);
+                    reader.CopyTo(s);
+                }
             }
             //Comprimir directorios si hay directorios dentro del directorio
             if (!obtainFromFile)
@@ -698,6 +694,7 @@ namespace MelteRen
                 notIcon.ShowBalloonTip(int.MaxValue);
                 SetText("Error en el update");
             }
+            notIcon.BalloonTipClicked -= new EventHandler(notIcon_BalloonTipClicked);
             notIcon.BalloonTipClicked += new EventHandler(notIcon_BalloonTipClicked);
             mTimer.Enabled = false;
             SetLblVisible(true);
@@ -735,7 +732,7 @@ namespace MelteRen
                 }
                 for (int i = 0; i < Files.Length; i++)
                 {
-                    if (Files[i].FullName.Contains("@gmail.com"))
+                    if (Files[i].FullName.Contains(" (usuario.respaldo@gmail.com)") || Files[i].FullName.Contains(" (usuario.respaldo@gmail.com 2)"))
                     {
                         string fileDestiny = Files[i].FullName.Replace(" (usuario.respaldo@gmail.com)", "");
                         fileDestiny = fileDestiny.Replace(" (usuario.respaldo@gmail.com 2)", "");

@@ -120,6 +120,21 @@ namespace MelteRen.Tests
         }
 
         [Fact]
+        public void FileOverTwoGigabytesIsCompressed()
+        {
+            string fotos = Dir("fotos"), target = Dir("destino");
+            using (FileStream video = File.Create(fotos + "/video.bin"))
+                video.SetLength(int.MaxValue + 1L); // sparse: takes no disk
+            settings["Origins"] = Origin(fotos, target, "Si");
+
+            Run(w => w.btnBackup);
+
+            using (ZipFile zip = new ZipFile(target + "/fotos.zip"))
+                Assert.Equal(int.MaxValue + 1L, zip.Cast<ZipEntry>().Single().Size);
+            Assert.Equal("Back Up Exitoso", window.notIcon.BalloonTipTitle);
+        }
+
+        [Fact]
         public void MissingLogFolderEndsInError()
         {
             settings["TargetDirectory"] = Win(root + "/no/existe");
@@ -153,6 +168,7 @@ namespace MelteRen.Tests
             Write(docs + "/viejo/viejo.txt", "viejo", lastSync.AddDays(-1));
             Write(target + "/lastSync.txt", lastSync.ToString("yyyy/MM/dd HH:mm:ss"), lastSync);
             settings["Origins"] = Origin(docs, target, "No");
+            settings["askReadOnly"] = "False";
 
             Run(w => w.btnDifferential);
 
@@ -196,12 +212,13 @@ namespace MelteRen.Tests
         [Fact]
         public void DumpThatCannotStartIsLoggedAndNothingUploaded()
         {
-            settings["DBList"] = "sin_pg_dump|127.0.0.1|5432|melteren|clave";
+            settings["DBList"] = "sin_pg_dump|127.0.0.1|5432|melteren|clave;otra|127.0.0.1|5432|melteren|clave";
             settings["DumpPath"] = root;
 
             Run(w => w.btnBackup);
 
-            Assert.Contains("Error al respaldar BD", Log(Dir("destino")));
+            Assert.Equal(2, Log(Dir("destino")).Split(new[] { "Error al respaldar BD" }, StringSplitOptions.None).Length - 1);
+            Assert.Equal("Error en Back Up", window.notIcon.BalloonTipTitle);
             Assert.Empty(Directory.GetFiles(Environment.GetEnvironmentVariable("MELTEREN_S3_DIR"), Dump("sin_pg_dump") + "*", SearchOption.AllDirectories));
         }
 
@@ -214,6 +231,7 @@ namespace MelteRen.Tests
             Write(box + "/sub/nota.txt", "viejo", DateTime.Now);
             Write(box + "/sub/nota (usuario.respaldo@gmail.com 2).txt", "nota", DateTime.Now);
             Write(box + "/otro.txt", "otro", DateTime.Now);
+            Write(box + "/ana@gmail.com/doc.txt", "doc", DateTime.Now);
             settings["BoxPath"] = Win(box) + "\\";
 
             Run(w => w.btnUpdate);
@@ -221,6 +239,7 @@ namespace MelteRen.Tests
             Assert.Equal("plan", File.ReadAllText(box + "/plan.txt"));
             Assert.Equal("nota", File.ReadAllText(box + "/sub/nota.txt"));
             Assert.Equal("otro", File.ReadAllText(box + "/otro.txt"));
+            Assert.Equal("doc", File.ReadAllText(box + "/ana@gmail.com/doc.txt"));
             Assert.Empty(Directory.GetFiles(box, "*gmail*", SearchOption.AllDirectories));
             string log = Log(box);
             Assert.Contains("Renombrando: " + box + "/plan (usuario.respaldo@gmail.com).txt", log);
