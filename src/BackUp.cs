@@ -79,7 +79,7 @@ namespace MelteRen
             ArrayList Excluded = new ArrayList();
             if (!TargetDirectory.EndsWith("\\"))
                 TargetDirectory += "\\";
-            fileName = TargetDirectory + "BackupLog " + DateTime.Now.ToString("ddd") + ".log"; ;
+            fileName = TargetDirectory + "BackupLog " + DateTime.Now.ToString("ddd") + ".log";
             initTime = DateTime.Now;
             count = 0;
             totalfiles = 0;
@@ -94,7 +94,6 @@ namespace MelteRen
             for (int i = 0; i < lstOrig.Count; i++)
             {
                 string origen = ((string[])lstOrig[i])[0];
-                string origenZip = origen;
                 string directory = ((string[])lstOrig[i])[1] + "\\" + origen.Substring(origen.LastIndexOf("\\") + 1);
                 DirectoryInfo dir = new DirectoryInfo(origen);
                 bool compress = false;
@@ -141,7 +140,6 @@ namespace MelteRen
                     {
                         //Preparando la ejecucion de pg_dump, la contraseña va solo en el entorno del proceso
                         postgresPath = dumpPath + "\\pg_dump.exe";
-                        postgresPath = dumpPath + "\\pg_dump.exe";
                         string exeBD = " -h " + dbServer + " -p " + dbPort + " -U " + dbUser + " -F c -b -v -f " + "\"" + dbPath + "\\" + dbName + unaccent(DateTime.Now.ToString("ddd")) + ".backup\" \"" + dbName + "\"";
                         dumpInfo = new ProcessStartInfo(postgresPath, exeBD);
                         dumpInfo.UseShellExecute = false;
@@ -163,7 +161,7 @@ namespace MelteRen
                     request.BucketName = "dbbackup-bucket-example";
                     request.FilePath = dbPath + "\\" + dbName + unaccent(DateTime.Now.ToString("ddd")) + ".backup";
                     request.Key = dbName + "/" + dbName + unaccent(DateTime.Now.ToString("ddd")) + ".backup";
-                    PutObjectResponse response = s3Client.PutObject(request);
+                    s3Client.PutObject(request);
                     //Elimino el archivo Local de respaldo
                     if(parameters["DelLocalFile"].ToString() == "True")
                         File.Delete(dbPath + "\\" + dbName + unaccent(DateTime.Now.ToString("ddd")) + ".backup");
@@ -273,8 +271,7 @@ namespace MelteRen
                 try
                 {
                     string saverFile = file.Replace(targetDir, "");
-                    string filetosend = file;
-                    webclient.UploadFile("ftp://" + parameters["FTPu"] + ":" + parameters["FTPp"] + "@" + parameters["FTP"] + "/" + parameters["FTPdir"] + "/" + saverFile, filetosend); //Se le dan los campos correspondientes para la seleccion del Servidor y el upload de archivos
+                    webclient.UploadFile("ftp://" + parameters["FTPu"] + ":" + parameters["FTPp"] + "@" + parameters["FTP"] + "/" + parameters["FTPdir"] + "/" + saverFile, file); //Se le dan los campos correspondientes para la seleccion del Servidor y el upload de archivos
                     SetText("Archivo " + file + " subido al servidor");
                     log += "Archivo Subido : " + file + Environment.NewLine;
                 }catch (Exception ex)
@@ -359,7 +356,7 @@ namespace MelteRen
                 }
                 catch (Exception ex)
                 {
-                    log += "Error al Comprimir " + SourceDirectory + " Error: " + ex.Message.ToString();
+                    log += "Error al Comprimir " + SourceDirectory + " Error: " + ex.Message;
                     noErrors = false;
                     ex.ToString();
                 }
@@ -641,7 +638,7 @@ namespace MelteRen
         {
             SetText("Actualizando...");
             string SourceDirectory = parameters["BoxPath"].ToString();
-            fileName = SourceDirectory + "BackupLog " + DateTime.Now.ToString("ddd") + ".log"; ;
+            fileName = SourceDirectory + "BackupLog " + DateTime.Now.ToString("ddd") + ".log";
             initTime = DateTime.Now;
             Timer mTimer = (Timer)parameters["Timer"];
             lblLink = (LinkLabel)parameters["Link"];
