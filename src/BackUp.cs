@@ -140,8 +140,8 @@ namespace MelteRen
                     {
                         //Preparando la ejecucion de pg_dump, la contraseña va solo en el entorno del proceso
                         postgresPath = dumpPath + "\\pg_dump.exe";
-                        string exeBD = " -h " + dbServer + " -p " + dbPort + " -U " + dbUser + " -F c -b -v -f " + "\"" + dbPath + "\\" + dbName + unaccent(DateTime.Now.ToString("ddd")) + ".backup\" \"" + dbName + "\"";
-                        dumpInfo = new ProcessStartInfo(postgresPath, exeBD);
+                        string dumpArgs = " -h " + dbServer + " -p " + dbPort + " -U " + dbUser + " -F c -b -v -f " + "\"" + dbPath + "\\" + dbName + unaccent(DateTime.Now.ToString("ddd")) + ".backup\" \"" + dbName + "\"";
+                        dumpInfo = new ProcessStartInfo(postgresPath, dumpArgs);
                         dumpInfo.UseShellExecute = false;
                         dumpInfo.EnvironmentVariables["PGPASSWORD"] = dbPass;
                     }
@@ -176,7 +176,7 @@ namespace MelteRen
             try
             {
                 FileStream oFileStream = new FileStream(fileName, FileMode.Create);
-                StreamWriter OscWriter = new StreamWriter(oFileStream);
+                StreamWriter oStreamWriter = new StreamWriter(oFileStream);
                 //Termina copia de archivos
                 if (log == "")
                     log = "No hubo cambios en los archivos a respaldar" + Environment.NewLine + Environment.NewLine;
@@ -190,9 +190,9 @@ namespace MelteRen
                 if (sp.Seconds >= 0)
                     log += sp.Seconds + " segundos";
                 log += Environment.NewLine;
-                OscWriter.Write(log);
-                OscWriter.Flush();
-                OscWriter.Close();
+                oStreamWriter.Write(log);
+                oStreamWriter.Flush();
+                oStreamWriter.Close();
                 oFileStream.Close();
             }catch (DirectoryNotFoundException ex)
             {
@@ -270,8 +270,8 @@ namespace MelteRen
                 WebClient webclient = new WebClient();
                 try
                 {
-                    string saverFile = file.Replace(targetDir, "");
-                    webclient.UploadFile("ftp://" + parameters["FTPu"] + ":" + parameters["FTPp"] + "@" + parameters["FTP"] + "/" + parameters["FTPdir"] + "/" + saverFile, file); //Se le dan los campos correspondientes para la seleccion del Servidor y el upload de archivos
+                    string remoteFile = file.Replace(targetDir, "");
+                    webclient.UploadFile("ftp://" + parameters["FTPu"] + ":" + parameters["FTPp"] + "@" + parameters["FTP"] + "/" + parameters["FTPdir"] + "/" + remoteFile, file); //Se le dan los campos correspondientes para la seleccion del Servidor y el upload de archivos
                     SetText("Archivo " + file + " subido al servidor");
                     log += "Archivo Subido : " + file + Environment.NewLine;
                 }catch (Exception ex)
@@ -475,10 +475,10 @@ namespace MelteRen
                                     //Si el BackUp es diferencial, solo copia los archivos que sean diferentes
                                     if (parameters.ContainsKey("fromDate"))
                                     {
-                                        DateTime DestLastWrite = System.IO.File.GetLastWriteTime(Files[i].FullName);
-                                        DateTime OriginLastWrite = Convert.ToDateTime(parameters["fromDate"]);
+                                        DateTime OriginLastWrite = System.IO.File.GetLastWriteTime(Files[i].FullName);
+                                        DateTime FromDate = Convert.ToDateTime(parameters["fromDate"]);
                                         //Si el archivo origen fue modificado despues de la fecha del ultimo respaldo, lo copia, sino lo deja como esta
-                                        if (DateTime.Compare(DestLastWrite, OriginLastWrite) > 0)
+                                        if (DateTime.Compare(OriginLastWrite, FromDate) > 0)
                                         {
                                             bool continueWith = true;
                                             FileInfo DestFile = new FileInfo(fileDestiny);
@@ -646,7 +646,7 @@ namespace MelteRen
             try
             {
                 FileStream oFileStream = new FileStream(fileName, FileMode.Create);
-                StreamWriter OscWriter = new StreamWriter(oFileStream);
+                StreamWriter oStreamWriter = new StreamWriter(oFileStream);
                 //Termina copia de archivos
                 if (log == "")
                     log = "No hubo cambios en los archivos a respaldar" + Environment.NewLine + Environment.NewLine;
@@ -660,9 +660,9 @@ namespace MelteRen
                 if (sp.Seconds >= 0)
                     log += sp.Seconds + " segundos";
                 log += Environment.NewLine;
-                OscWriter.Write(log);
-                OscWriter.Flush();
-                OscWriter.Close();
+                oStreamWriter.Write(log);
+                oStreamWriter.Flush();
+                oStreamWriter.Close();
                 oFileStream.Close();
             }
             catch (DirectoryNotFoundException ex)
